@@ -1,0 +1,6 @@
+using System;
+
+namespace RVServerService
+{
+    public delegate void DataRead(Object sender, EventArgs e);
+}
