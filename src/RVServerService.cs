@@ -77,7 +77,7 @@ namespace RVServerService
             serviceStatus.dwCurrentState = ServiceState.SERVICE_START_PENDING;
             serviceStatus.dwWaitHint = 5000;
             SetServiceStatus(this.ServiceHandle, ref serviceStatus);
-            string location = AppDomain.CurrentDomain.BaseDirectory + @"data\RVservconfig.ini";
+            string location = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "RVservconfig.ini");
             EventLog1.WriteEntry(location);
             IniFile ini = new IniFile(location);
             //read ip addresses
