@@ -98,9 +98,10 @@ namespace RVServerService.Tests
         /// <summary>Sends the record and waits until the service has logged it in the database.</summary>
         public void Swipe(DateTime at, int employee, int inout)
         {
-            long before = Count("select count(*) from log where rb = @p0", employee.ToString());
+            Func<long> logged = () => Count("select count(*) from log where rb = @p0", employee.ToString());
+            long before = logged();
             Send(Record(at, employee, inout));
-            Assert.True(Eventually(() => Count("select count(*) from log where rb = @p0", employee.ToString()) > before), "swipe not logged");
+            Assert.True(Eventually(() => logged() > before), "swipe not logged");
         }
 
         public static bool Eventually(Func<bool> condition, int seconds = 15)

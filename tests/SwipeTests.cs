@@ -79,14 +79,15 @@ namespace RVServerService.Tests
             service.Swipe(entry, 902, 0);
             service.Swipe(ServiceFixture.Now(entry), 902, 0);
             Assert.Equal(1L, ServiceFixture.Count("select count(*) from obradjeni_dani where zaposleniid = 902 and datum = @p0", entry.Date));
-            Assert.Equal(new object[] { entry, entry }, new[] { Day(902, entry)["vremeulaska"], Day(902, entry)["korigovanovu"] });
+            var day = Day(902, entry);
+            Assert.Equal(new object[] { entry, entry }, new[] { day["vremeulaska"], day["korigovanovu"] });
 
             // An entry 8 h before an exit (yesterday's when the exit is before 08:00) is closed by it.
             DateTime exit = ServiceFixture.Now(DateTime.Today.AddDays(-30));
             ServiceFixture.Exec("insert into obradjeni_dani(zaposleniid, datum, vremeulaska, korigovanovu) values (902, @p0, @p1, @p1)", exit.AddHours(-8).Date, exit.AddHours(-8));
             service.Swipe(exit, 902, 1);
             service.Swipe(ServiceFixture.Now(exit), 902, 1);
-            var day = Day(902, exit.AddHours(-8));
+            day = Day(902, exit.AddHours(-8));
             Assert.Equal(new object[] { exit, exit, 8.00m, "RD" }, new[] { day["vremeizlaska"], day["korigovanovi"], day["satiukupno"], day["tipdana"] });
             Assert.Equal(1L, ServiceFixture.Count("select count(*) from obradjeni_dani where zaposleniid = 902 and vremeizlaska is not null"));
 
@@ -94,8 +95,8 @@ namespace RVServerService.Tests
             DateTime late = ServiceFixture.Now(DateTime.Today.AddDays(-40));
             ServiceFixture.Exec("insert into obradjeni_dani(zaposleniid, datum, vremeulaska, korigovanovu) values (902, @p0, @p1, @p1)", late.AddHours(-14).Date, late.AddHours(-14));
             service.Swipe(late, 902, 1);
-            Assert.Equal(DBNull.Value, Day(902, late)["vremeulaska"]);
-            Assert.Equal(late, Day(902, late)["vremeizlaska"]);
+            day = Day(902, late);
+            Assert.Equal(new object[] { DBNull.Value, late }, new[] { day["vremeulaska"], day["vremeizlaska"] });
             Assert.Equal(DBNull.Value, Day(902, late.AddHours(-14))["vremeizlaska"]);
         }
 
