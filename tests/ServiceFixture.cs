@@ -95,13 +95,13 @@ namespace RVServerService.Tests
             return date.Date + new TimeSpan(now.Hour, now.Minute, now.Second);
         }
 
-        /// <summary>Sends the record and waits until the service has logged it in the database.</summary>
+        /// <summary>Sends the record and waits until the service has handled it (written it to the database).</summary>
         public void Swipe(DateTime at, int employee, int inout)
         {
-            Func<long> logged = () => Count("select count(*) from log where rb = @p0", employee.ToString());
-            long before = logged();
+            Func<int> handled = () => LogEntries($"Log read at {at:yyyy-MM-dd HH:mm:ss} from IP: {TerminalAddress} Employee NO: {employee}");
+            int before = handled();
             Send(Record(at, employee, inout));
-            Assert.True(Eventually(() => logged() > before), "swipe not logged");
+            Assert.True(Eventually(() => handled() > before), "swipe not handled");
         }
 
         public static bool Eventually(Func<bool> condition, int seconds = 15)

@@ -97,7 +97,7 @@ namespace RVServerService.Tests
             service.Swipe(late, 902, 1);
             day = Day(902, late);
             Assert.Equal(new object[] { DBNull.Value, late }, new[] { day["vremeulaska"], day["vremeizlaska"] });
-            Assert.Equal(DBNull.Value, Day(902, late.AddHours(-14))["vremeizlaska"]);
+            Assert.Equal(1L, ServiceFixture.Count("select count(*) from obradjeni_dani where zaposleniid = 902 and vremeulaska = @p0 and vremeizlaska is null", late.AddHours(-14)));
         }
 
         [Fact]
