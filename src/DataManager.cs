@@ -89,63 +89,63 @@ namespace RVServerService
                         str = str.Replace("localhost", DeviceCommunicator.Instance.dbServer);
                     }
                     conn = new MySqlConnection(str);
-                    conn.Open();
-
-                    // Columns are read by position; columns 4 and 7 are both zaposleni.id. An
-                    // unknown id leaves the name fields null, and the event is still sent and
-                    // logged.
-                    var sqlcmd = new MySqlCommand("Select brojkartice,ime,prezime,sektori.Naziv as sektor,zaposleni.id,aktivan,prisutan,zaposleni.id,slika,zaposleni.id from zaposleni,sektori where zaposleni.sektorid = sektori.id and zaposleni.id=@id", conn);
-                    sqlcmd.Parameters.AddWithValue("@id", devDatas[1]);
-                    MySqlDataReader reader = sqlcmd.ExecuteReader();
-                    while (reader.Read())
-                    {
-                        newLog.BrKartice = reader.GetValue(0).ToString();
-                        newLog.Ime = reader.GetValue(1).ToString();
-                        newLog.Prezime = reader.GetValue(2).ToString();
-                        newLog.Sektor = reader.GetValue(3).ToString();
-                        newLog.BrKarticeInt = reader.GetValue(4).ToString();
-                        newLog.Status = reader.GetValue(5).ToString();
-                        newLog.IdRadnika = reader.GetValue(7).ToString();
-                    }
-                    reader.Close();
-
-                    newLog.Datum = Convert.ToDateTime(date[0]);
-                    newLog.Vreme = Convert.ToDateTime(date[1]);
-                    newLog.Rb = devDatas[1];
-                    // "1" marks an exit and any other value an entry. BrCitaca mirrors the same
-                    // flag.
-                    string isclock = devDatas[5];
-                    newLog.Ui = isclock == "1" ? isclock : "0";
-                    newLog.BrCitaca = newLog.Ui;
-                    
-                    DateTime now = DateTime.Now;
-                    // When the terminal hour differs from the server hour, every connected
-                    // terminal clock is reset and the event keeps the server time of day. Datum
-                    // still comes from the terminal.
-                    if (now.Hour != newLog.Vreme.Hour)
-                    {
-                        foreach (string ip in DeviceCommunicator.Instance.IpAddresses)
-                        {
-                            if (DeviceCommunicator.Instance.IsConnected(ip))
-                            {
-                                DeviceCommunicator.Instance.SetParameter(ip);
-                            }
-                        }
-
-                        string newTime = now.Hour.ToString() + ":";
-                        newTime += now.Minute.ToString() + ":";
-                        newTime += now.Second.ToString();
-
-                        // Convert.ToDateTime on "H:M:S" gives today's date; only the time part is
-                        // used later, through Vreme.
-                        newLog.Vreme = Convert.ToDateTime(newTime);
-                    }
-                    // Sent before any database write, so monitors see the event even if the writes
-                    // fail.
-                    var context = GlobalHost.ConnectionManager.GetHubContext("MonitorHub");
-                    context.Clients.All.Send(newLog);
                     try
                     {
+                        conn.Open();
+
+                        // Columns are read by position; columns 4 and 7 are both zaposleni.id. An
+                        // unknown id leaves the name fields null, and the event is still sent and
+                        // logged.
+                        var sqlcmd = new MySqlCommand("Select brojkartice,ime,prezime,sektori.Naziv as sektor,zaposleni.id,aktivan,prisutan,zaposleni.id,slika,zaposleni.id from zaposleni,sektori where zaposleni.sektorid = sektori.id and zaposleni.id=@id", conn);
+                        sqlcmd.Parameters.AddWithValue("@id", devDatas[1]);
+                        MySqlDataReader reader = sqlcmd.ExecuteReader();
+                        while (reader.Read())
+                        {
+                            newLog.BrKartice = reader.GetValue(0).ToString();
+                            newLog.Ime = reader.GetValue(1).ToString();
+                            newLog.Prezime = reader.GetValue(2).ToString();
+                            newLog.Sektor = reader.GetValue(3).ToString();
+                            newLog.BrKarticeInt = reader.GetValue(4).ToString();
+                            newLog.Status = reader.GetValue(5).ToString();
+                            newLog.IdRadnika = reader.GetValue(7).ToString();
+                        }
+                        reader.Close();
+
+                        newLog.Datum = Convert.ToDateTime(date[0]);
+                        newLog.Vreme = Convert.ToDateTime(date[1]);
+                        newLog.Rb = devDatas[1];
+                        // "1" marks an exit and any other value an entry. BrCitaca mirrors the same
+                        // flag.
+                        string isclock = devDatas[5];
+                        newLog.Ui = isclock == "1" ? isclock : "0";
+                        newLog.BrCitaca = newLog.Ui;
+                    
+                        DateTime now = DateTime.Now;
+                        // When the terminal hour differs from the server hour, every connected
+                        // terminal clock is reset and the event keeps the server time of day. Datum
+                        // still comes from the terminal.
+                        if (now.Hour != newLog.Vreme.Hour)
+                        {
+                            foreach (string ip in DeviceCommunicator.Instance.IpAddresses)
+                            {
+                                if (DeviceCommunicator.Instance.IsConnected(ip))
+                                {
+                                    DeviceCommunicator.Instance.SetParameter(ip);
+                                }
+                            }
+
+                            string newTime = now.Hour.ToString() + ":";
+                            newTime += now.Minute.ToString() + ":";
+                            newTime += now.Second.ToString();
+
+                            // Convert.ToDateTime on "H:M:S" gives today's date; only the time part is
+                            // used later, through Vreme.
+                            newLog.Vreme = Convert.ToDateTime(newTime);
+                        }
+                        // Sent before any database write, so monitors see the event even if the writes
+                        // fail.
+                        var context = GlobalHost.ConnectionManager.GetHubContext("MonitorHub");
+                        context.Clients.All.Send(newLog);
                         MySqlCommand cmd = conn.CreateCommand();
                         cmd.CommandText = "insert into log (BrKartice,ime,prezime,sektor,BrKarticeINT,status,datum,vreme,BrCitaca,ui,IDRadnika,rb) values(@BrKartice,@ime,@prezime,@sektor,@BrKarticeINT,@status,@datum,@vreme,@BrCitaca,@ui,@IDRadnika,@rb)";
                         cmd.Parameters.AddWithValue("@BrKartice", newLog.BrKartice);

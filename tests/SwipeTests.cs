@@ -54,6 +54,8 @@ namespace RVServerService.Tests
                 monitor.CreateHubProxy("MonitorHub").On<Employee>("Send", e => pushed = e);
                 await monitor.Start(new ServerSentEventsTransport());
 
+                // A record whose date does not parse is dropped, and the terminal is still read.
+                service.Send("0000-00-00 00:00:00,901,0,1,0,0,0");
                 DateTime at = ServiceFixture.Now(DateTime.Today);
                 service.Swipe(at, 901, 0);
                 var row = ServiceFixture.Query("select * from log where rb = '901'").Rows[0];
