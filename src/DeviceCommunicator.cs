@@ -186,15 +186,14 @@ namespace RVServerService
                     }
                     else
                     {
-                        // Any non-positive result zeroes the stored handle, so IsConnected reports
-                        // false for this terminal afterwards.
-                        ConnectionStatus[objectForOpen] = IntPtr.Zero;
+                        // Any non-positive result ends the poll with the handle still stored, so
+                        // that the disconnect below releases it.
+                        break;
                     }
                     Thread.Sleep(100);
                 }
-                // Only the last of the five results decides whether to reconnect; only a negative
-                // value triggers it.
-                if (returnValue < 0)
+                // A non-positive result releases the handle and reconnects.
+                if (returnValue <= 0)
                 {
                     DiscconectFromDevice(objectForOpen);
                     RVServerService.EventLog1.WriteEntry("Error reading " + objectForOpen + " RTLog. ERROR: " + returnValue.ToString(), System.Diagnostics.EventLogEntryType.Warning);

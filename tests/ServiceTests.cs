@@ -61,6 +61,10 @@ namespace RVServerService.Tests
         public void ReconnectsWhenTheTerminalCloses()
         {
             var closed = service.Peer;
+            closed.Client.Shutdown(System.Net.Sockets.SocketShutdown.Send);
+            // The service releases its end of the old connection: the read ends instead of timing out.
+            var stream = closed.GetStream();
+            while (stream.Read(new byte[256], 0, 256) > 0) { }
             closed.Close();
             Assert.True(ServiceFixture.Eventually(() => service.Peer != closed));
             Assert.True(ServiceFixture.Eventually(() => ServiceFixture.LogEntries("Disconnected from : " + service.TerminalAddress) > 0));
