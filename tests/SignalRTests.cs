@@ -38,6 +38,14 @@ namespace RVServerService.Tests
                 await proxy.Invoke("Send", swipe);
                 Assert.True(ServiceFixture.Eventually(() => notified != null));
                 Assert.Equal(new[] { "Ana", "Jovic", "Magacin", "12" }, new[] { notified.Ime, notified.Prezime, notified.Sektor, notified.IdRadnika });
+
+                // A page from an origin the settings do not list may not call the hub.
+                var request = WebRequest.CreateHttp(url + "/signalr/negotiate?clientProtocol=1.5");
+                request.Headers["Origin"] = "http://other.example";
+                using (var response = request.GetResponse())
+                {
+                    Assert.Null(response.Headers["Access-Control-Allow-Origin"]);
+                }
             }
         }
     }

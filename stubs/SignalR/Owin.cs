@@ -1,9 +1,14 @@
-// Replacement for the unserved OWIN packages (Owin, Microsoft.Owin.Hosting, Microsoft.Owin.Cors):
-// only the members RVServerService calls, serving HTTP through the framework's HttpListener.
+// Replacement for the unserved OWIN and CORS packages (Owin, Microsoft.Owin, Microsoft.Owin.Hosting,
+// Microsoft.Owin.Cors, Microsoft.AspNet.Cors): only the members RVServerService calls, serving HTTP
+// through the framework's HttpListener.
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Cors;
 using Microsoft.AspNet.SignalR;
+using Microsoft.Owin;
 using Microsoft.Owin.Cors;
 using Owin;
 
@@ -16,11 +21,32 @@ namespace Owin
     }
 }
 
+namespace Microsoft.Owin
+{
+    public interface IOwinRequest { }
+}
+
+namespace System.Web.Cors
+{
+    public class CorsPolicy
+    {
+        public bool AllowAnyHeader { get; set; }
+        public bool AllowAnyMethod { get; set; }
+        public bool SupportsCredentials { get; set; }
+        public IList<string> Origins { get; } = new List<string>();
+    }
+}
+
 namespace Microsoft.Owin.Cors
 {
     public class CorsOptions
     {
-        public static readonly CorsOptions AllowAll = new CorsOptions();
+        public CorsPolicyProvider PolicyProvider { get; set; }
+    }
+
+    public class CorsPolicyProvider
+    {
+        public Func<IOwinRequest, Task<CorsPolicy>> PolicyResolver { get; set; }
     }
 }
 
@@ -77,12 +103,21 @@ namespace Microsoft.Owin.Hosting
             string origin = request.Headers["Origin"];
             if (cors != null && origin != null)
             {
-                response.AddHeader("Access-Control-Allow-Origin", origin);
-                response.AddHeader("Access-Control-Allow-Credentials", "true");
+                // The policy's resolver takes no member of the request here.
+                CorsPolicy policy = cors.PolicyProvider.PolicyResolver(null).Result;
+                bool allowed = policy.Origins.Contains(origin);
+                if (allowed)
+                {
+                    response.AddHeader("Access-Control-Allow-Origin", origin);
+                    if (policy.SupportsCredentials) response.AddHeader("Access-Control-Allow-Credentials", "true");
+                }
                 if (request.HttpMethod == "OPTIONS")
                 {
-                    response.AddHeader("Access-Control-Allow-Methods", request.Headers["Access-Control-Request-Method"] ?? "GET, POST");
-                    if (request.Headers["Access-Control-Request-Headers"] != null)
+                    if (allowed && policy.AllowAnyMethod)
+                    {
+                        response.AddHeader("Access-Control-Allow-Methods", request.Headers["Access-Control-Request-Method"] ?? "GET, POST");
+                    }
+                    if (allowed && policy.AllowAnyHeader && request.Headers["Access-Control-Request-Headers"] != null)
                     {
                         response.AddHeader("Access-Control-Allow-Headers", request.Headers["Access-Control-Request-Headers"]);
                     }

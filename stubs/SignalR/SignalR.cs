@@ -133,6 +133,16 @@ namespace Microsoft.AspNet.SignalR
                     Answer(response, new { Response = "started" });
                     return;
                 case "send":
+                    lock (streams)
+                    {
+                        if (token == null || !streams.ContainsKey(token))
+                        {
+                            // Only a connection that negotiated and connected may call a hub.
+                            response.StatusCode = 400;
+                            response.Close();
+                            return;
+                        }
+                    }
                     string body = new StreamReader(request.InputStream).ReadToEnd();
                     string data = body.Split('&').First(p => p.StartsWith("data=")).Substring(5);
                     Answer(response, Invoke(JObject.Parse(WebUtility.UrlDecode(data))));
