@@ -110,13 +110,19 @@ namespace RVServerService
                 str = str.Replace("localhost", dbServer);
             }
             conn = new MySqlConnection(str);
-            conn.Open();
+            var dt = new DataTable();
+            try
+            {
+                conn.Open();
 
-            var sqlcmd = new MySqlCommand("Select * from sysparam", conn);
-            var adapter = new MySqlDataAdapter(sqlcmd);
-            var dt = new DataTable();          
-            adapter.Fill(dt);
-            conn.Close();     
+                var sqlcmd = new MySqlCommand("Select * from sysparam", conn);
+                var adapter = new MySqlDataAdapter(sqlcmd);
+                adapter.Fill(dt);
+            }
+            finally
+            {
+                conn.Close();
+            }
             bool newval = Convert.ToBoolean(dt.Rows[0][2]);
             Source = dt.Rows[0][3].ToString();
             return newval;          

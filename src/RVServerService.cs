@@ -109,19 +109,27 @@ namespace RVServerService
 
         private void connectToDevice(Object sender)
         {
-            if (DeviceCommunicator.Instance.IsServiceActive())
+            try
             {
-                foreach (string ip in DeviceCommunicator.Instance.IpAddresses)
+                if (DeviceCommunicator.Instance.IsServiceActive())
                 {
-                    if (!DeviceCommunicator.Instance.IsConnected(ip))
+                    foreach (string ip in DeviceCommunicator.Instance.IpAddresses)
                     {
-                        DeviceCommunicator.Instance.ConnectToDevice(ip);
+                        if (!DeviceCommunicator.Instance.IsConnected(ip))
+                        {
+                            DeviceCommunicator.Instance.ConnectToDevice(ip);
+                        }
                     }
                 }
+                else
+                {
+                    EventLog1.WriteEntry("RV Server service paused!" + DeviceCommunicator.Instance.Source, EventLogEntryType.Warning);
+                }
             }
-            else
+            catch (Exception e)
             {
-                EventLog1.WriteEntry("RV Server service paused!" + DeviceCommunicator.Instance.Source, EventLogEntryType.Warning);
+                // An error here, such as the database being down, would end the service process.
+                EventLog1.WriteEntry("Error connecting to devices " + e.Message, EventLogEntryType.Warning);
             }
         }
 
