@@ -373,12 +373,15 @@ namespace RVServerService
                         {
                             TimeSpan timeSpan = TimeSpan.Parse(row[kolona].ToString());
                             DateTime korekcija = new DateTime(vreme.Year, vreme.Month, vreme.Day, timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
+                            // The shift time on the day nearest the swipe, so that a window that
+                            // crosses midnight still matches.
+                            korekcija = korekcija.AddDays(Math.Round((vreme - korekcija).TotalDays));
                             DateTime offset;
                             if (dogadjaj == 0)
                             {
                                 offset = korekcija.AddMinutes(-offsetUlaz);
                                 DateTime plusOffset = korekcija.AddMinutes(tolerancijaKas);
-                                if (vreme.TimeOfDay >= offset.TimeOfDay && vreme.TimeOfDay <= plusOffset.TimeOfDay)
+                                if (vreme >= offset && vreme <= plusOffset)
                                 {
                                     return korekcija;
                                 }
@@ -387,7 +390,7 @@ namespace RVServerService
                             {
                                 offset = korekcija.AddMinutes(offsetIzlaz);
                                 DateTime minusOffset = korekcija.AddMinutes(-tolerancijaKas);
-                                if (vreme.TimeOfDay >= minusOffset.TimeOfDay && vreme.TimeOfDay <= offset.TimeOfDay)
+                                if (vreme >= minusOffset && vreme <= offset)
                                 {
                                     return korekcija;
                                 }
