@@ -186,13 +186,13 @@ namespace RVServerService
                         // Duplicate window is the two minutes before the event: at 08:00:30 it
                         // spans 07:58:30 to 08:00:30. A second swipe inside it is not added to
                         // obradjeni_dani but is still written to log.
-                        DateTime oneMinuteAgo = vremeDog.AddMinutes(-2);
+                        DateTime twoMinutesAgo = vremeDog.AddMinutes(-2);
                         if (newLog.Ui == "0")
                         {
                             MySqlCommand cmdEventLookUp = new MySqlCommand("Select id, vremeulaska from obradjeni_dani where datum =@datum and time(vremeulaska) between @vremeOd and @vremeDo and zaposleniid =@idradnika"
                             , conn);
                             cmdEventLookUp.Parameters.AddWithValue("@datum", vremeDog.ToString("yyyy-MM-dd"));
-                            cmdEventLookUp.Parameters.AddWithValue("@vremeOd", oneMinuteAgo.ToString("HH:mm:ss"));
+                            cmdEventLookUp.Parameters.AddWithValue("@vremeOd", twoMinutesAgo.ToString("HH:mm:ss"));
                             cmdEventLookUp.Parameters.AddWithValue("@vremeDo", vremeDog.ToString("HH:mm:ss"));
                             cmdEventLookUp.Parameters.AddWithValue("@idradnika", newLog.IdRadnika);
                             //Check if the same date and employee id within the past two minutes exists.
@@ -214,7 +214,7 @@ namespace RVServerService
                         {
                             MySqlCommand cmdEventLookUp = new MySqlCommand("Select id, vremeulaska from obradjeni_dani where date(vremeizlaska) =@datum and time(vremeizlaska) between @vremeOd and @vremeDo and zaposleniid =@idradnika", conn);
                             cmdEventLookUp.Parameters.AddWithValue("@datum", vremeDog.ToString("yyyy-MM-dd"));
-                            cmdEventLookUp.Parameters.AddWithValue("@vremeOd", oneMinuteAgo.ToString("HH:mm:ss"));
+                            cmdEventLookUp.Parameters.AddWithValue("@vremeOd", twoMinutesAgo.ToString("HH:mm:ss"));
                             cmdEventLookUp.Parameters.AddWithValue("@vremeDo", vremeDog.ToString("HH:mm:ss"));
                             cmdEventLookUp.Parameters.AddWithValue("@idradnika", newLog.IdRadnika);
                             //Check if the same date and employee id within the past two minutes exists.
