@@ -318,24 +318,20 @@ namespace RVServerService
             try
             {
                 string kolona;
-                string ponedeljak;
 
                 conn.Open();
                 if (dogadjaj == 0)
                 {
                     if (vreme.DayOfWeek == DayOfWeek.Saturday)
                     {
-                        ponedeljak = "subota,";
                         kolona = "pocetaksub";
                     }
                     else if (vreme.DayOfWeek == DayOfWeek.Sunday)
                     {
-                        ponedeljak = "nedelja,";
                         kolona = "pocetakned";
                     }
                     else
                     {
-                        ponedeljak = "";
                         kolona = "pocetak";
                     }
                 }
@@ -343,17 +339,14 @@ namespace RVServerService
                 {
                     if (vreme.DayOfWeek == DayOfWeek.Saturday)
                     {
-                        ponedeljak = "subota,";
                         kolona = "krajsub";
                     }
                     else if (vreme.DayOfWeek == DayOfWeek.Sunday)
                     {
-                        ponedeljak = "nedelja,";
                         kolona = "krajned";
                     }
                     else
                     {
-                        ponedeljak = "";
                         kolona = "kraj";
                     }
                 }

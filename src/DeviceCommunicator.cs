@@ -166,12 +166,10 @@ namespace RVServerService
             if (objectForOpen != null)
             {
                 int returnValue = 0;
-                int ret = 0;
                 int BUFFERSIZE = 256;
                 string res = "";
                 string[] resul = null;
                 byte[] buffer = new byte[BUFFERSIZE];
-                String options = string.Empty;
                 for (int c = 0; c < 5; c++)
                 {
                     returnValue = GetRTLog(ConnectionStatus[objectForOpen], ref buffer[0], BUFFERSIZE);
