@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace RVServerService
 {
@@ -60,7 +59,7 @@ namespace RVServerService
             string url = "http://*:8080";
             try
             {
-                signalR = Task.FromResult<IDisposable>(WebApp.Start<SignalR.SignalRStartup>(url)).Result;
+                signalR = WebApp.Start<SignalR.SignalRStartup>(url);
                 EventLog1.WriteEntry("Server running on " + url);
             }
             catch (Exception e)
