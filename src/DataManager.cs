@@ -406,9 +406,7 @@ namespace RVServerService
 
         private DateTime Vreme(DateTime datum, DateTime vreme)
         {
-            DateTime v = new DateTime(datum.Year, datum.Month, datum.Day, vreme.Hour, vreme.Minute, vreme.Second);
-
-            return v;
+            return new DateTime(datum.Year, datum.Month, datum.Day, vreme.Hour, vreme.Minute, vreme.Second);
         }
 
         /// <summary>
@@ -466,9 +464,7 @@ namespace RVServerService
             dateTimeValue = dateTimeValue / 12;
             int year = (int)dateTimeValue + 2000;
 
-            DateTime d = new DateTime(year, month, day, hour, minute, second);
-
-            return d;
+            return new DateTime(year, month, day, hour, minute, second);
         }
 
         #endregion

@@ -49,7 +49,7 @@ namespace RVServerService
             // Values longer than 2047 characters are cut, because the buffer also holds the
             // terminator.
             StringBuilder t = new StringBuilder(2048);
-            int i = GetPrivateProfileString(section, key, deflt, t, 2048, _iniPath);
+            GetPrivateProfileString(section, key, deflt, t, 2048, _iniPath);
             return t.ToString();
         }
 
