@@ -162,8 +162,8 @@ namespace RVServerService
         /// </summary>
         public void GetDeviceRTLog(object param)
         {
-            string objectForOpen = param as string;
-            if (objectForOpen != null)
+            string ip = param as string;
+            if (ip != null)
             {
                 int returnValue = 0;
                 int BUFFERSIZE = 256;
@@ -172,7 +172,7 @@ namespace RVServerService
                 byte[] buffer = new byte[BUFFERSIZE];
                 for (int c = 0; c < 5; c++)
                 {
-                    returnValue = GetRTLog(ConnectionStatus[objectForOpen], ref buffer[0], BUFFERSIZE);
+                    returnValue = GetRTLog(ConnectionStatus[ip], ref buffer[0], BUFFERSIZE);
                     if (returnValue > 0)
                     {
                         if (RTLogRead != null)
@@ -184,7 +184,7 @@ namespace RVServerService
                             if (resul[1] != "0")
                             {
                                 RTLogRead(resul, EventArgs.Empty); //invoke event RTLogRead
-                                RVServerService.EventLog1.WriteEntry($"Log read at {resul[0]} from IP: {objectForOpen} Employee NO: {resul[1]}");
+                                RVServerService.EventLog1.WriteEntry($"Log read at {resul[0]} from IP: {ip} Employee NO: {resul[1]}");
                             }
                         }
                     }
@@ -199,8 +199,8 @@ namespace RVServerService
                 // A non-positive result releases the handle and reconnects.
                 if (returnValue <= 0)
                 {
-                    DiscconectFromDevice(objectForOpen);
-                    RVServerService.EventLog1.WriteEntry("Error reading " + objectForOpen + " RTLog. ERROR: " + returnValue.ToString(), System.Diagnostics.EventLogEntryType.Warning);
+                    DiscconectFromDevice(ip);
+                    RVServerService.EventLog1.WriteEntry("Error reading " + ip + " RTLog. ERROR: " + returnValue.ToString(), System.Diagnostics.EventLogEntryType.Warning);
                 }
             }
         }
@@ -216,8 +216,8 @@ namespace RVServerService
             // past the start gives 86400 + 3600 + 60 + 1 = 90061. ConvertDateTimeFromRtLog
             // reverses this layout.
             v = (((d.Year - 2000) * 12 * 31 + (d.Month - 1) * 31 + (d.Day - 1)) * 24 * 60 * 60 + d.Hour * 60 * 60 + d.Minute * 60 + d.Second);
-            String DeviceCompareContent = "DateTime=" + v.ToString();
-            ret = SetDeviceParam(ConnectionStatus[ip], DeviceCompareContent);
+            String itemValues = "DateTime=" + v.ToString();
+            ret = SetDeviceParam(ConnectionStatus[ip], itemValues);
             if (ret >= 0)
                 RVServerService.EventLog1.WriteEntry("Vreme uspesno sinhronizovano za ip: " + ip, System.Diagnostics.EventLogEntryType.SuccessAudit);
             else
